@@ -346,8 +346,9 @@ namespace CrackLargerLobbies
         {
             Diagnostics.Safe("StartWork", () =>
         {
-            // Log which caller started work.
-            var caller = new System.Diagnostics.StackTrace().GetFrame(3)?.GetMethod();
+            // Log which caller started work: frames 0-3 are this lambda, Safe, Prefix and the
+            // patched StartWork itself.
+            var caller = new System.Diagnostics.StackTrace().GetFrame(4)?.GetMethod();
             Plugin.Log.LogInfo($"[LL] StartWork from {caller?.DeclaringType?.Name}.{caller?.Name}");
         });
         }
