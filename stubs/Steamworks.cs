@@ -9,7 +9,6 @@ namespace Steamworks
         public CSteamID(ulong id) { m_SteamID = id; }
         public static readonly CSteamID Nil = new CSteamID(0);
         public bool IsValid() => m_SteamID != 0;
-        public override string ToString() => m_SteamID.ToString();
     }
 
     public static class SteamMatchmaking

@@ -126,7 +126,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogException(Exception e) => Console.WriteLine("Exception: " + e);
     }
@@ -238,7 +237,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 

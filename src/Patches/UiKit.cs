@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace CrackLargerLobbies.Patches;
@@ -79,11 +80,7 @@ public static class UiKit
         slider.maxValue = max;
         slider.wholeNumbers = wholeNumbers;
         slider.SetValueWithoutNotify(value);
-        slider.onValueChanged.AddListener(v =>
-        {
-            try { onChanged(v); }
-            catch (Exception e) { Plugin.Fault(tag, e); }
-        });
+        slider.onValueChanged.AddListener(Guarded(tag, onChanged));
     }
 
     /// <summary>
@@ -95,10 +92,13 @@ public static class UiKit
         var toggle = go.GetComponentInChildren<Toggle>(true);
         if (toggle == null) return;
         toggle.SetIsOnWithoutNotify(value);
-        toggle.onValueChanged.AddListener(v =>
-        {
-            try { onChanged(v); }
-            catch (Exception e) { Plugin.Fault(tag, e); }
-        });
+        toggle.onValueChanged.AddListener(Guarded(tag, onChanged));
     }
+
+    /// <summary>A listener that records a throw in onChanged under tag instead of passing it on.</summary>
+    static UnityAction<T> Guarded<T>(string tag, Action<T> onChanged) => v =>
+    {
+        try { onChanged(v); }
+        catch (Exception e) { Plugin.Fault(tag, e); }
+    };
 }
