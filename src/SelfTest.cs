@@ -181,11 +181,11 @@ public static class SelfTest
                 foreach (var w in wards)
                 {
                     int before = WardrobeFields.PlayerIndex(w);
-                    // A null swap must come back as int.MinValue, and restoring that value must
+                    // A null swap must come back as NoSwap, and restoring that value must
                     // leave the wardrobe's index where it was.
                     int returned = WardrobeFields.SwapFor(w, null);          // never swaps
                     WardrobeFields.Restore(w, returned);
-                    if (returned == int.MinValue && WardrobeFields.PlayerIndex(w) == before) same++;
+                    if (returned == WardrobeFields.NoSwap && WardrobeFields.PlayerIndex(w) == before) same++;
                 }
                 // Zero wardrobes fails rather than passing vacuously.
                 Check("wardrobe.restore", wards.Length > 0 && same == wards.Length,

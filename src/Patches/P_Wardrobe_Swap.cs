@@ -43,7 +43,7 @@ internal static class P_Wardrobe_ServerCycle
     static void Prefix(Wardrobe __instance, Player presser, ref int __state)
     {
         // Set before SwapFor runs, so a throw inside it leaves the finalizer nothing to restore.
-        __state = int.MinValue;
+        __state = WardrobeFields.NoSwap;
         try { __state = WardrobeFields.SwapFor(__instance, presser != null ? presser.playerController : null); }
         catch (Exception ex) { Plugin.Fault("Wardrobe.ServerCycle", ex); }
     }
@@ -60,7 +60,7 @@ internal static class P_Wardrobe_CmdEquip
 {
     static void Prefix(Wardrobe __instance, NetworkConnectionToClient sender, ref int __state)
     {
-        __state = int.MinValue;
+        __state = WardrobeFields.NoSwap;
         try
         {
             // A connection without an identity gives a null controller, and SwapFor then does
