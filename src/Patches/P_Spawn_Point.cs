@@ -21,8 +21,8 @@ internal static class P_Spawn_Point
             if (!RoomMath.NeedsMapping(playerIndex, count)) return true;
             // A room registered for this index keeps the game's own spawn point.
             if (QuartersRoom.Get(playerIndex) != null) return true;
-            int bed = RoomMath.RoomIndex(playerIndex, count);
-            QuartersRoom room = QuartersRoom.Get(bed);
+            int mapped = RoomMath.RoomIndex(playerIndex, count);
+            QuartersRoom room = QuartersRoom.Get(mapped);
             // Falls back to the original when the mapped room or its spawn point is missing.
             if (room == null || room.SpawnPoint == null) return true;
             Transform anchor = room.SpawnPoint;

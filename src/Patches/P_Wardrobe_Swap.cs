@@ -17,13 +17,13 @@ internal static class WardrobeFields
     public static int SwapFor(Wardrobe w, PlayerController pc)
     {
         if (pc == null) return NoSwap;
-        int bed = PlayerIndex(w);
-        // Only a sharer gets the swap. The bed's own owner and unrelated players leave the field
+        int assigned = PlayerIndex(w);
+        // Only a sharer gets the swap. The wardrobe's own owner and unrelated players leave the field
         // as it is.
-        if (!Owner.Shares(pc.index, bed)) return NoSwap;
+        if (!Owner.Shares(pc.index, assigned)) return NoSwap;
         PlayerIndex(w) = pc.index;
         // Returns the old index so the finalizer can put it back after the original has run.
-        return bed;
+        return assigned;
     }
 
     public static void Restore(Wardrobe w, int state)
