@@ -99,9 +99,9 @@ internal static class P_Cap_StartHost
             if (transport == null) return;
             // The transport's server is reached by field name; a transport without a "server" or
             // "maxConnections" field is left alone.
-            var server = HarmonyLib.Traverse.Create(transport).Field("server").GetValue();
+            var server = Traverse.Create(transport).Field("server").GetValue();
             if (server == null) return; // transport with no server reference: nothing of its own to pin
-            var f = HarmonyLib.Traverse.Create(server).Field("maxConnections");
+            var f = Traverse.Create(server).Field("maxConnections");
             if (!f.FieldExists()) return;
             // A maxConnections field that is not an int throws at this cast and is reported as a
             // fault.

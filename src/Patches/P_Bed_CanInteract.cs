@@ -17,7 +17,7 @@ internal static class P_Bed_CanInteract
             // Only turns a refusal into consent. A bed the game already allows is left alone, and
             // a null holder has no player to check.
             if (__result || holder == null) return;
-            int bedIdx = BedFields.PlayerIndex.Invoke(__instance);
+            int bedIdx = BedFields.PlayerIndex(__instance);
             if (bedIdx < 0) return;
             if (BreakManager.instance == null || !BreakManager.instance.IsSleepPhase) return;
             Player p = holder.Player;
