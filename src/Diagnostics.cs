@@ -60,10 +60,10 @@ namespace CrackLargerLobbies
         /// Reads a non-public field by name through Harmony's Traverse. It is used only for log
         /// text, so a renamed field shows up as an odd value rather than changing behaviour.
         /// </summary>
-        private static object F(object o, string field) => Traverse.Create(o).Field(field).GetValue();
+        private static object FieldValue(object o, string field) => Traverse.Create(o).Field(field).GetValue();
 
         // ---- per-scene + per-peer state dumps ----
-        public static void LogScene(UnityEngine.SceneManagement.Scene scene)
+        public static void LogScene(Scene scene)
         {
             Plugin.Log.LogInfo($"[LL] scene '{scene.name}' loaded. IsModded={ModDetection.IsModded} Blocked={ModDetection.Blocked}");
             // With FindObjectsSortMode.None the order is unspecified, so the order of room, bed,
@@ -77,25 +77,25 @@ namespace CrackLargerLobbies
             foreach (var r in rooms)
             {
                 Plugin.Log.LogInfo(
-                    $"[LL] room '{r.name}' idx={r.PlayerIndex} door={F(r, "_door") != null} spawn={(r.SpawnPoint != null ? r.SpawnPoint.position.ToString() : "null")}");
+                    $"[LL] room '{r.name}' idx={r.PlayerIndex} door={FieldValue(r, "_door") != null} spawn={(r.SpawnPoint != null ? r.SpawnPoint.position.ToString() : "null")}");
             }
 
             foreach (var b in beds)
             {
                 Plugin.Log.LogInfo(
-                    $"[LL] bed '{b.name}' idx={F(b, "_playerIndex")} sceneId={SceneId(b)}");
+                    $"[LL] bed '{b.name}' idx={FieldValue(b, "_playerIndex")} sceneId={SceneId(b)}");
             }
 
             foreach (var w in wardrobes)
             {
                 Plugin.Log.LogInfo(
-                    $"[LL] wardrobe '{w.name}' idx={F(w, "_playerIndex")} sceneId={SceneId(w)}");
+                    $"[LL] wardrobe '{w.name}' idx={FieldValue(w, "_playerIndex")} sceneId={SceneId(w)}");
             }
 
             foreach (var d in doors)
             {
                 Plugin.Log.LogInfo(
-                    $"[LL] door '{d.name}' idx={F(d, "_assignedPlayerIndex")} sceneId={SceneId(d)}");
+                    $"[LL] door '{d.name}' idx={FieldValue(d, "_assignedPlayerIndex")} sceneId={SceneId(d)}");
             }
         }
 
@@ -197,7 +197,7 @@ namespace CrackLargerLobbies
             {
                 // The "as" cast gives null when the field is missing or is not an
                 // ICollection<int>, and pending then logs empty.
-                var pending = Traverse.Create(__instance).Field("_spawnPending").GetValue() as System.Collections.Generic.ICollection<int>;
+                var pending = Traverse.Create(__instance).Field("_spawnPending").GetValue() as ICollection<int>;
                 var gm = GameManager.instance;
                 Plugin.Log.LogInfo(
                     $"[LL] gate conn={conn?.connectionId} players={gm?.players.Count} pending={pending?.Count} freeIdx={gm?.GetAvailablePlayerIndex()} max={__instance.maxConnections}");
@@ -319,7 +319,7 @@ namespace CrackLargerLobbies
             // A null summary is counted as zero bytes.
             var json = Traverse.Create(__instance).Field("_summaryJson").GetValue() as string ?? "";
             Plugin.Log.LogInfo(
-                $"[LL] summaryJson bytes={System.Text.Encoding.UTF8.GetByteCount(json)} crew={GameManager.PlayerCount} (Mirror string limit 65534)");
+                $"[LL] summaryJson bytes={Encoding.UTF8.GetByteCount(json)} crew={GameManager.PlayerCount} (Mirror string limit 65534)");
         });
         }
     }
