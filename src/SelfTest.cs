@@ -165,8 +165,8 @@ public static class SelfTest
                     int next = assigned + r + 1 < cap ? assigned + r + 1 : (assigned + 1) % r;
                     // With ShareAll every badge must be accepted; otherwise this one must be
                     // rejected, except with a single room, where rejection is not required.
-                    bool elses = Rooms.ShareAll ? Owner.Shares(next, assigned) : !Owner.Shares(next, assigned) || r == 1;
-                    if (ownersRoom && elses) ok++;
+                    bool others = Rooms.ShareAll ? Owner.Shares(next, assigned) : !Owner.Shares(next, assigned) || r == 1;
+                    if (ownersRoom && others) ok++;
                 }
                 // A scene whose doors all have no assigned player fails, since through stays 0.
                 Check("doors", through > 0 && ok == through,

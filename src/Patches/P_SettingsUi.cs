@@ -145,8 +145,8 @@ public static class SettingsUi
             // this naming must be made in all three places.
             GameObject row = UiKit.CloneDetached(toggleTemplate.gameObject, content, "LL_Row_" + tw.Key);
             UiKit.SetText(row, tw.Label);
-            TMP_Text rt2 = UiKit.FirstText(row);
-            if (rt2 != null) rt2.fontSize *= 0.8f;
+            TMP_Text rowText = UiKit.FirstText(row);
+            if (rowText != null) rowText.fontSize *= 0.8f;
 
             RectTransform rr = UiKit.Rect(row);
             rr.sizeDelta = new Vector2(rr.sizeDelta.x, 42);
