@@ -18,8 +18,8 @@ internal static class WardrobeFields
     {
         if (pc == null) return NoSwap;
         int assigned = PlayerIndex(w);
-        // Only a sharer gets the swap. The wardrobe's own owner and unrelated players leave the field
-        // as it is.
+        // Only a sharer gets the swap. The wardrobe's own owner and unrelated players leave the
+        // field as it is.
         if (!Owner.Shares(pc.index, assigned)) return NoSwap;
         PlayerIndex(w) = pc.index;
         // Returns the old index so the finalizer can put it back after the original has run.

@@ -1,5 +1,4 @@
 using System;
-using CrackLargerLobbies.Config;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
